@@ -50,7 +50,7 @@ namespace Update
                     string name = System.IO.Path.GetFileName(folder);
                     string dest = System.IO.Path.Combine(destFolder, name);
                     //构建目标路径,递归复制文件,创建文件
-                    Copy(folder, dest);
+                    if (Copy(folder, dest) != 1) return -1;
                 }
                 return 1;
             }
