@@ -21,7 +21,8 @@ namespace System.ServiceProcess
 
         public void Refresh()
         {
-            imagePath = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + name)?.GetValue("ImagePath") as string;
+            using (RegistryKey service = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + name))
+                imagePath = service?.GetValue("ImagePath") as string;
         }
 
         public void Start()
