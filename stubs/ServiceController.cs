@@ -11,7 +11,6 @@ namespace System.ServiceProcess
     public class ServiceController
     {
         readonly string name;
-        string imagePath;
         Process process;
 
         public ServiceController(string name)
@@ -19,15 +18,16 @@ namespace System.ServiceProcess
             this.name = name;
         }
 
+        // The status is read from the service's process each time, so there is nothing to refresh.
         public void Refresh()
         {
-            using (RegistryKey service = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + name))
-                imagePath = service?.GetValue("ImagePath") as string;
         }
 
         public void Start()
         {
-            Refresh();
+            string imagePath;
+            using (RegistryKey service = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + name))
+                imagePath = service?.GetValue("ImagePath") as string;
             if (imagePath == null)
                 throw new InvalidOperationException("Service " + name + " not found");
             process = Process.Start(new ProcessStartInfo(imagePath) { UseShellExecute = false });
