@@ -149,6 +149,7 @@ namespace Update
 
         private static void UpdateVNCPWD()
         {
+            if (!Directory.Exists(FastOSAPISetupPath + "\\data\\cvm")) return;
             string[] videoDirs = Directory.GetDirectories(FastOSAPISetupPath + "\\data\\cvm");
             foreach (string videoDir in videoDirs)
             {
@@ -200,6 +201,7 @@ namespace Update
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
+                    continue;
                 }
                 Console.WriteLine(userName + "更新成功");
             }

@@ -28,7 +28,7 @@ namespace Update.Tests
         {
             if (Directory.Exists(RegistryPath))
                 Directory.Delete(RegistryPath, true);
-            Directory.CreateDirectory(Path.Combine(Install, "data", "cvm"));
+            Directory.CreateDirectory(Install);
             Directory.CreateDirectory(Updates);
             foreach (string file in new[] { "Update.exe", "Stubs.dll" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
@@ -200,6 +200,7 @@ namespace Update.Tests
         [Fact]
         public void StartsTheServiceAfterTheUpdate()
         {
+            // An install with no data\cvm folder yet.
             WritePathDat(Install);
 
             Assert.EndsWith("完成本次更新，感谢您的使用，按任意键退出...\n", RunWhole());
