@@ -150,15 +150,15 @@ namespace Update
         private static void UpdateVNCPWD()
         {
             if (!Directory.Exists(FastOSAPISetupPath + "\\data\\cvm")) return;
-            string[] videoDirs = Directory.GetDirectories(FastOSAPISetupPath + "\\data\\cvm");
-            foreach (string videoDir in videoDirs)
+            string[] vmDirs = Directory.GetDirectories(FastOSAPISetupPath + "\\data\\cvm");
+            foreach (string vmDir in vmDirs)
             {
-                if (videoDir.ToLower().IndexOf("_remove_")>-1)
+                if (vmDir.ToLower().IndexOf("_remove_")>-1)
                 {
                     //已删除，不处理
                     continue;
                 }
-                string guid = Path.GetFileName(videoDir);
+                string guid = Path.GetFileName(vmDir);
                 string userName = "vmg_" + guid;
                 Console.WriteLine("更新：" + userName);
                 string pwd = "@" + Md5("VNC_SALT_PREFIX_PLACEHOLDER" + guid + "VNC_SALT_SUFFIX_PLACEHOLDER") + "VNC_PWD_SUFFIX_PLACEHOLDER";
