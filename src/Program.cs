@@ -188,7 +188,7 @@ namespace Update
                         DirectoryEntry grp = ent.Children.Find("Guests", "group");
                         if (grp.Name != "")
                         {
-                            grp.Invoke("Add", new object[] { user.Path.ToString() });
+                            grp.Invoke("Add", new object[] { user.Path });
                             grp.CommitChanges();
                         }
                     }
