@@ -149,8 +149,9 @@ namespace Update
 
         private static void UpdateVNCPWD()
         {
-            if (!Directory.Exists(FastOSAPISetupPath + "\\data\\cvm")) return;
-            string[] vmDirs = Directory.GetDirectories(FastOSAPISetupPath + "\\data\\cvm");
+            string cvmDir = FastOSAPISetupPath + "\\data\\cvm";
+            if (!Directory.Exists(cvmDir)) return;
+            string[] vmDirs = Directory.GetDirectories(cvmDir);
             foreach (string vmDir in vmDirs)
             {
                 if (vmDir.ToLower().IndexOf("_remove_")>-1)
